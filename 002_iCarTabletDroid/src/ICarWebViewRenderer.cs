@@ -6,6 +6,7 @@ using System;
 using Android.App;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
+using WebView = Xamarin.Forms.WebView;
 
 [assembly:ExportRenderer(typeof(ICarWebView),typeof(ICarWebViewRenderer))]
 namespace iCarTablet.Droid

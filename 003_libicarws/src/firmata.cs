@@ -378,8 +378,9 @@ namespace libicarws
                     break;
                 var adcChan = msg[i];
                 _pins[pin].analogChannel = adcChan;
+                // Stored by channel order as the pin index, which both readers expect.
                 if (adcChan != 127)
-                    _analogPins.Add(adcChan);
+                    _analogPins.Add((byte)pin);
                 pin += 1;
             }
 

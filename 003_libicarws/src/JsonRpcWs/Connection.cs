@@ -134,7 +134,7 @@ namespace libicarws.JsonRpcWs
             // A frame with no string method is treated as a reply and must carry result or error.
             if (payload["result"] == null && payload["error"] == null)
             {
-                SendError(Errors.ErrorType.invalidRequest, id, new JObject { new JProperty("info", "replies must have either a result or error") });
+                SendError(Errors.ErrorType.invalidRequest, rpcid, new JObject { new JProperty("info", "replies must have either a result or error") });
                 return;
             }
             if (rpcid != null)
@@ -147,6 +147,10 @@ namespace libicarws.JsonRpcWs
                     SendError(Errors.ErrorType.invalidRequest, rpcid, new JObject { new JProperty("info", "no response handler for id " + rpcid) });
                     return;
                 }
+
+                ResponseHandler responseHandler = responseHandlers[rpcid];
+                responseHandlers.Remove(rpcid);
+                responseHandler(this, payload["error"] as JObject, payload["result"] as JObject);
             }
         }
 

@@ -48,6 +48,11 @@ namespace libicarws.JsonRpcWs
             });
         }
 
+        public static JObject GetError(ErrorType type)
+        {
+            return GetError(type, null);
+        }
+
         /// <summary>
         /// Copies code and message from the table into a new object, so adding data never alters
         /// the stored entry. Throws for a type with no entry.
