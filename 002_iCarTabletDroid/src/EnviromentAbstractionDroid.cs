@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Android.App;
@@ -26,9 +27,25 @@ namespace iCarTablet.Droid
             return Application.Context.FilesDir.AbsolutePath + "/";
         }
 
-        public Task<string> FilePickLocalAsync()
+        /// <summary>
+        /// Lists the .sb3 files in public storage, saved projects and samples alike. Returns the
+        /// picked file's full path, "" on cancel, and null when there is none to pick.
+        /// </summary>
+        public async Task<string> FilePickLocalAsync()
         {
-            return Task.FromResult<string>(null);
+            string root = GetPublicStoragePath();
+            var names = new List<string>();
+            foreach (var file in Directory.GetFiles(root, "*.sb3", SearchOption.AllDirectories))
+            {
+                names.Add(file.Substring(root.Length));
+            }
+            if (names.Count == 0)
+            {
+                return null;
+            }
+            names.Sort(StringComparer.Ordinal);
+            string picked = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("ファイルを開く", "Cancel", null, names.ToArray());
+            return names.Contains(picked) ? root + picked : "";
         }
 
         public void CopyScratchSamples(string dstDir)

@@ -75,8 +75,13 @@ namespace Plugin.BLE
             _updating = false;
         }
 
+        // A write longer than the granted MTU is refused, as a device refuses it.
         public Task<bool> WriteAsync(byte[] data)
         {
+            if (data.Length > Mtu)
+            {
+                return Task.FromResult(false);
+            }
             lock (_received)
             {
                 _received.AddRange(data);
