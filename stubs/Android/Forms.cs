@@ -175,16 +175,59 @@ namespace Xamarin.Forms.Platform.Android
             return AppDomain.CurrentDomain.GetAssemblies();
         }
 
-        public Ticker CreateTicker() { throw new NotSupportedException(); }
-        public string GetHash(string input) { throw new NotSupportedException(); }
-        public string GetMD5Hash(string input) { throw new NotSupportedException(); }
-        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) { throw new NotSupportedException(); }
-        public Color GetNamedColor(string name) { throw new NotSupportedException(); }
-        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) { throw new NotSupportedException(); }
-        public IIsolatedStorageFile GetUserStoreForApplication() { throw new NotSupportedException(); }
-        public void OpenUriAction(Uri uri) { throw new NotSupportedException(); }
-        public void StartTimer(TimeSpan interval, Func<bool> callback) { throw new NotSupportedException(); }
-        public void QuitApplication() { throw new NotSupportedException(); }
-        public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) { throw new NotSupportedException(); }
+        public Ticker CreateTicker()
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetHash(string input)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string GetMD5Hash(string input)
+        {
+            throw new NotSupportedException();
+        }
+
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Color GetNamedColor(string name)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IIsolatedStorageFile GetUserStoreForApplication()
+        {
+            throw new NotSupportedException();
+        }
+
+        public void OpenUriAction(Uri uri)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void StartTimer(TimeSpan interval, Func<bool> callback)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void QuitApplication()
+        {
+            throw new NotSupportedException();
+        }
+
+        public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
+        {
+            throw new NotSupportedException();
+        }
     }
 }
