@@ -39,12 +39,13 @@ namespace Plugin.BLE
         {
             IsScanning = true;
             var names = Environment.GetEnvironmentVariable("BLE_STANDIN_DEVICES") ?? "iCar-01";
-            foreach (var name in names.Split(','))
+            foreach (var entry in names.Split(','))
             {
-                var device = FindDevice(name.Trim());
+                var name = entry.Trim();
+                var device = FindDevice(name);
                 if (device == null)
                 {
-                    device = new Device(name.Trim());
+                    device = new Device(name);
                     lock (_devices)
                     {
                         _devices[device.Name] = device;
