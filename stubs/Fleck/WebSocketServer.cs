@@ -2,6 +2,7 @@
 // working server over the framework's own System.Net.HttpListener, holding only the members that
 // libicarws calls.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.WebSockets;
@@ -23,6 +24,10 @@ namespace Fleck
     public class WebSocketServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
+        // The open sockets, and the lock that keeps new ones out while the listener closes.
+        private readonly List<System.Net.WebSockets.WebSocket> _sockets = new List<System.Net.WebSockets.WebSocket>();
+        private readonly object _lock = new object();
+        private bool _disposed;
 
         // ws://host:port/path listens on http://host:port/; the prefix must end in '/'.
         public WebSocketServer(string location, bool supportDualStack)
@@ -66,18 +71,43 @@ namespace Fleck
                     return;
                 }
                 var webSocketContext = await context.AcceptWebSocketAsync(null);
-                var connection = new WebSocketConnection(webSocketContext.WebSocket);
+                var socket = webSocketContext.WebSocket;
+                lock (_lock)
+                {
+                    if (_disposed)
+                    {
+                        socket.Abort();
+                        return;
+                    }
+                    _sockets.Add(socket);
+                }
+                var connection = new WebSocketConnection(socket);
                 config(connection);
                 await connection.ReceiveLoop();
+                lock (_lock)
+                {
+                    _sockets.Remove(socket);
+                }
             }
             catch (Exception)
             {
             }
         }
 
+        // The listener's Close() also ends the HTTP response of every upgraded connection, which
+        // throws when that socket's stream is disposed while it writes. So every open socket is
+        // aborted (its stream disposed) first, and none is added until the listener is closed.
         public void Dispose()
         {
-            _listener.Close();
+            lock (_lock)
+            {
+                _disposed = true;
+                foreach (var socket in _sockets.ToArray())
+                {
+                    socket.Abort();
+                }
+                _listener.Close();
+            }
         }
     }
 
