@@ -40,6 +40,17 @@ namespace iCarTablet.Droid
         protected  override void OnElementChanged(ElementChangedEventArgs<WebView> e)
         {
             base.OnElementChanged(e);
+            if (e.OldElement != null)
+            {
+                Control.RemoveJavascriptInterface("iCarJsBridge");
+                MainActivity mainActivity = (MainActivity)Control.Context.GetActivity();
+                mainActivity.OnPauseHandler -= OnActivityPaused;
+                mainActivity.OnResumeHandler -= OnActivityResumed;
+                var hwebView = (ICarWebView)e.OldElement;
+                // Cleared so the old element can no longer run script through this renderer.
+                hwebView.CallJavaScriptHdr = null;
+                hwebView.Cleanup();
+            }
             if(e.NewElement!=null)
             {
                 var hwebView = (ICarWebView)e.NewElement;
@@ -57,23 +68,12 @@ namespace iCarTablet.Droid
 
                 hwebView.CallJavaScriptHdr = CallJavascript;
             }
-            if (e.OldElement != null)
-            {
-                Control.RemoveJavascriptInterface("iCarJsBridge");
-                MainActivity mainActivity = (MainActivity)Control.Context.GetActivity();
-                mainActivity.OnPauseHandler -= OnActivityPaused;
-                mainActivity.OnResumeHandler -= OnActivityResumed;
-                var hwebView = (ICarWebView)e.OldElement;
-                // Cleared so the old element can no longer run script through this renderer.
-                hwebView.CallJavaScriptHdr = null;
-                ((ICarWebView)Element).Cleanup();
-            }
 
         }
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && Element != null)
             {
                 ((ICarWebView)Element).Cleanup();
             }

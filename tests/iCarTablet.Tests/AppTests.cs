@@ -90,6 +90,16 @@ namespace iCarTablet.Tests
             _activity.PerformResume();
             Assert.False(webView.IsPaused);
             Assert.True(ServerAnswers());
+
+            // A new element in the renderer keeps the bridge and the pause handling, once.
+            var oldElement = (ICarWebView)((Xamarin.Forms.ContentPage)Xamarin.Forms.Application.Current.MainPage).Content;
+            var newElement = new ICarWebView();
+            ((ICarWebViewRenderer)oldElement.CallJavaScriptHdr.Target).SetElement(newElement);
+            Assert.Null(oldElement.CallJavaScriptHdr);
+            Assert.NotNull(newElement.CallJavaScriptHdr);
+            Assert.True(webView.JavascriptInterfaces.ContainsKey("iCarJsBridge"));
+            _activity.PerformPause();
+            Assert.True(webView.IsPaused);
         }
 
         [Fact]
@@ -109,6 +119,13 @@ namespace iCarTablet.Tests
             Assert.Equal("window.iCar_SetProjectTitle(\"robot\");", webView.Scripts.Last());
 
             save("robot\nいいえ\n", "data:application/x.scratch.sb3;base64,AwQ=");
+            Assert.Equal(new byte[] { 0, 1, 2 }, File.ReadAllBytes(Public("robot.sb3")));
+
+            // A save that fails is told to the user and leaves the old file as it was.
+            string alert = null;
+            Xamarin.Forms.MessagingCenter.Subscribe<Xamarin.Forms.Page, Xamarin.Forms.Internals.AlertArguments>(this, Xamarin.Forms.Page.AlertSignalName, (sender, args) => alert = args.Message);
+            save("robot\nはい\n", "data:application/x.scratch.sb3;base64,A*");
+            Assert.StartsWith("robotを保存できませんでした。", alert);
             Assert.Equal(new byte[] { 0, 1, 2 }, File.ReadAllBytes(Public("robot.sb3")));
 
             save("", "data:application/x.scratch.sb3;base64,AwQ=");

@@ -94,9 +94,9 @@ namespace Utility
 			}
 
 			string b64dat = dataURI.Substring(hdr.DataOffset);
+			var bin = Convert.FromBase64String(b64dat);
 			using (FileStream fsOut = new FileStream(outFile, FileMode.Create))
 			{
-				var bin = Convert.FromBase64String(b64dat);
 				fsOut.Write(bin, 0, bin.Length);
 			}
 		}

@@ -116,12 +116,13 @@ namespace iCarTablet
 			try
 			{
 				// The data URI must be base64, or DataURIStr_ToBinFile throws and nothing is
-				// written or retitled.
+				// written or retitled; the error is shown.
 				DataURIConverter.DataURIStr_ToBinFile(e.DataURI, EnviromentAbstraction.Current.GetPublicStoragePath() + fullFileName);
 				iCarWebView.SetProjectTitle(fileName);
 			}
 			catch (Exception err)
 			{
+				await DisplayAlert("ファイルの保存", fileName + "を保存できませんでした。" + err.Message, "OK");
 			}
 		}
 
@@ -164,6 +165,7 @@ namespace iCarTablet
 			}
 			catch (Exception err)
 			{
+				await DisplayAlert("ファイルを開く", "ファイルを開けませんでした。" + err.Message, "OK");
 			}
 		}
 
