@@ -132,13 +132,17 @@ namespace libicarws
             {
                 reply(null, JToken.FromObject(res) as JObject);
             }
+            else
+            {
+                reply(null, new JObject());
+            }
         }
 
         private void connect(object sender, JObject param, Action<JObject, JObject> reply)
         {
             lock (_lock)
             {
-                if (param["peripheralId"] == null)
+                if (param?["peripheralId"] == null)
                 {
                     reply(Errors.GetError(Errors.ErrorType.invalidParams), null);
                     return;
@@ -174,7 +178,7 @@ namespace libicarws
         private void disconnect(object sender, JObject param, Action<JObject, JObject> reply)
         {
             CloseBoard();
-            reply(null, param);
+            reply(null, param ?? new JObject());
         }
 
         private void getBoardState(object sender, JObject param, Action<JObject, JObject> reply)

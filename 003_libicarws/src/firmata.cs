@@ -186,7 +186,8 @@ namespace libicarws
                         {
                             // A message is dispatched only when its exact length has arrived.
                             // Nothing is dispatched until a version report has been seen, and that
-                            // report is what sets _isVersionReceived.
+                            // report is what sets _isVersionReceived; a whole message before it is
+                            // dropped.
                             if (
                                 _msgHandlers[key].MsgLength == rxBuffer.Count &&
                                 (_isVersionReceived || first == MSG_REPORT_VERSION)
@@ -194,6 +195,10 @@ namespace libicarws
                             {
                                 _isVersionReceived = true;
                                 _msgHandlers[key].Handler.Invoke(rxBuffer.ToArray());
+                                rxBuffer.Clear();
+                            }
+                            else if (_msgHandlers[key].MsgLength == rxBuffer.Count)
+                            {
                                 rxBuffer.Clear();
                             }
                         } // No handler, flush buffer
@@ -472,11 +477,11 @@ namespace libicarws
                 cmd.Add((byte)pin);
                 cmd.Add((byte)(value & 0x7f));
                 cmd.Add((byte)((value >> 7) & 0x7f));
-                if (value > 0x00004000)
+                if (value >= 0x00004000)
                     cmd.Add((byte)((value >> 14) & 0x7F));
-                if (value > 0x00200000)
+                if (value >= 0x00200000)
                     cmd.Add((byte)((value >> 21) & 0x7F));
-                if (value > 0x10000000)
+                if (value >= 0x10000000)
                     cmd.Add((byte)((value >> 28) & 0x7F));
                 cmd.Add(MSG_END_SYSEX);
             }

@@ -235,7 +235,8 @@ namespace libicarws
             }
             else
             {
-                _txCharacteristic.WriteAsync(buffer);
+                // Read once: Close can clear the characteristic while a tick is sending.
+                _txCharacteristic?.WriteAsync(buffer);
             }
 
             return;
@@ -422,7 +423,8 @@ namespace libicarws
                 CrossBluetoothLE.Current.Adapter.ScanTimeout = BLE_ScanTime;
 
                 //デバイス検知時のイベントハンドラ追加
-                CrossBluetoothLE.Current.Adapter.DeviceDiscovered += (s, e) =>
+                // Removed after the scan, so handlers of earlier scans do not pile up.
+                EventHandler<DeviceEventArgs> onDeviceDiscovered = (s, e) =>
                 {
                     // Discovery events can arrive on another thread while the scan is awaited.
                     lock (tempDeviceList)
@@ -445,6 +447,7 @@ namespace libicarws
                         }
                     }
                 };
+                CrossBluetoothLE.Current.Adapter.DeviceDiscovered += onDeviceDiscovered;
 
                 //スキャン開始
                 await CrossBluetoothLE.Current.Adapter.StartScanningForDevicesAsync(null, null, false);
@@ -452,6 +455,7 @@ namespace libicarws
 
                 //スキャン停止
                 await CrossBluetoothLE.Current.Adapter.StopScanningForDevicesAsync();
+                CrossBluetoothLE.Current.Adapter.DeviceDiscovered -= onDeviceDiscovered;
                 Debug.Info(Environment.TickCount + " BLECom::" + MethodBase.GetCurrentMethod().Name + "() StopScan");
             }
             catch (Exception)
@@ -501,8 +505,9 @@ namespace libicarws
 
                 // MTU要求、得られたMTUを送信データの取り出し長とする
                 int newMTU = await _targetDevice.RequestMtuAsync(247);
-                // The MTU granted by the device becomes the chunk size for WriteTask.
-                _mtu = newMTU;
+                // The MTU granted by the device, less the 3-byte ATT header, becomes the chunk
+                // size for WriteTask (the default 20 is that of the default MTU 23).
+                _mtu = newMTU - 3;
 
                 // Notification Start
                 _isOpen = true;
@@ -516,6 +521,7 @@ namespace libicarws
             catch (Exception ex)
             {
                 // Disconnect BLE Service
+                _isOpen = false;
                 await CrossBluetoothLE.Current.Adapter.DisconnectDeviceAsync(_targetDevice);
                 throw;
             }

@@ -75,10 +75,11 @@ namespace Plugin.BLE
             _updating = false;
         }
 
-        // A write longer than the granted MTU is refused, as a device refuses it.
+        // A write longer than the granted MTU less the 3-byte ATT header is refused, as a device
+        // refuses it.
         public Task<bool> WriteAsync(byte[] data)
         {
-            if (data.Length > Mtu)
+            if (data.Length > Mtu - 3)
             {
                 return Task.FromResult(false);
             }

@@ -53,6 +53,9 @@ namespace iCarTablet.Tests
             Assert.Equal("iCarBLE-01", (string)result["iCar-01"]["name"]);
             Assert.Equal("iCar-01", (string)result["iCar-01"]["peripheralId"]);
             Assert.Equal("iCarBLE-02", (string)result["iCarBLE-02"]["name"]);
+
+            Environment.SetEnvironmentVariable("BLE_STANDIN_DEVICES", "Speaker");
+            Assert.Empty((JObject)_client.Call("scan")["result"]);
         }
 
         [Fact]
@@ -76,6 +79,7 @@ namespace iCarTablet.Tests
         public void ConnectWithoutIdOrToANonBoardFails()
         {
             Assert.Equal(-32602, (int)_client.Call("connect", new { })["error"]["code"]);
+            Assert.Equal(-32602, (int)_client.Call("connect")["error"]["code"]);
             _client.Call("scan");
             Assert.Equal(-32603, (int)_client.Call("connect", new { peripheralId = "Speaker" })["error"]["code"]);
         }
@@ -121,6 +125,7 @@ namespace iCarTablet.Tests
         {
             Connect();
             Assert.Equal(JTokenType.Object, _client.Call("disconnect", new { })["result"].Type);
+            Assert.Equal(JTokenType.Object, _client.Call("disconnect")["result"].Type);
             AssertDisconnected(_client.Call("getBoardState"));
 
             Connect();
@@ -173,6 +178,12 @@ namespace iCarTablet.Tests
                 Feed(device, 0xF0, 0x6C, 0x00, 0xF9, 0x03, 0x07);
                 Assert.Equal(3, firmata._version.major);
                 Assert.Equal(7, firmata._version.minor);
+
+                // A whole report before any version report is dropped, so the version report
+                // that follows is still read.
+                firmata._isVersionReceived = false;
+                Feed(device, 0xE0, 0x20, 0x01, 0xF9, 0x04, 0x01);
+                Assert.Equal(4, firmata._version.major);
             }
         }
 
