@@ -149,7 +149,7 @@ namespace libicarws
                     last = rxBuffer[rxBuffer.Count - 1];
                     if (first == MSG_START_SYSEX)
                     {
-                        if (first == MSG_START_SYSEX && last == MSG_END_SYSEX)
+                        if (last == MSG_END_SYSEX)
                         {
                             // Sysex replies are dropped until a version report has been seen.
                             // rxBuffer[1] is the sysex command byte.
@@ -342,7 +342,6 @@ namespace libicarws
                     }
                     else
                     {
-                        var resolution = msg[i + 1];
                         modes.Add(b);
 
                         i += 1;
@@ -410,7 +409,7 @@ namespace libicarws
         public void SetSamplingInterval(uint interval)
         {
             // Clamped to 10..16383 so the value fits two 7-bit bytes (16383 = 0x3FFF).
-            interval = interval < 10 ? (uint)10 : interval > 16383 ? (uint)16383 : interval;
+            interval = interval < 10 ? 10 : interval > 16383 ? 16383 : interval;
             _samplingInterval = interval;
 
             var cmd = new List<byte>();
