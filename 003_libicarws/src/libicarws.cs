@@ -518,7 +518,7 @@ namespace libicarws
                 // BLE Tx event time out 50msec
                 _txTimer = new System.Threading.Timer(WriteTask, null, 0, 50);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Disconnect BLE Service
                 _isOpen = false;
@@ -650,12 +650,10 @@ namespace libicarws
         {
             CountdownEvent registNotifyCompleteEvent = new CountdownEvent(1);
 
-            string deviceName = this._boardProperty.peripheralId;
             BLECom.BLEDeviceHandle hDevice = null;
             var cts = new CancellationTokenSource();
 
             this.IsBoardReady = false;
-            hDevice = null;
 
             // Scanメソッドで検出したデバイス情報から、名称が一致するデバイス情報を
             // 探して保持しておく
@@ -788,9 +786,7 @@ namespace libicarws
 
         public JObject getBoardProperty()
         {
-            JObject ret;
-            ret = (JObject)JToken.FromObject(this._boardProperty);
-            return ret;
+            return (JObject)JToken.FromObject(this._boardProperty);
         }
 
         /// <summary>
