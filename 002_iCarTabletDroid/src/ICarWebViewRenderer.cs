@@ -55,7 +55,7 @@ namespace iCarTablet.Droid
             {
                 var hwebView = (ICarWebView)e.NewElement;
                 Control.SetWebChromeClient(new ICarWebChromeClient());
-                Control.SetWebViewClient(new JavascriptWebViewClient(this, $"javascript: " + JavaScriptFunction));
+                Control.SetWebViewClient(new JavascriptWebViewClient(this, "javascript: " + JavaScriptFunction));
                 // This name must match the object the script above calls and the name removed when
                 // the element is replaced.
                 Control.AddJavascriptInterface(new JSBridge(this),"iCarJsBridge");

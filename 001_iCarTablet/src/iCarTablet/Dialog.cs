@@ -189,7 +189,7 @@ namespace iCarTablet
 					ret = true;
 				}
 			}
-			catch (Exception err)
+			catch (Exception)
 			{
 			}
 			return ret;
