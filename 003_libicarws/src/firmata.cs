@@ -188,17 +188,13 @@ namespace libicarws
                             // Nothing is dispatched until a version report has been seen, and that
                             // report is what sets _isVersionReceived; a whole message before it is
                             // dropped.
-                            if (
-                                _msgHandlers[key].MsgLength == rxBuffer.Count &&
-                                (_isVersionReceived || first == MSG_REPORT_VERSION)
-                            )
+                            if (_msgHandlers[key].MsgLength == rxBuffer.Count)
                             {
-                                _isVersionReceived = true;
-                                _msgHandlers[key].Handler.Invoke(rxBuffer.ToArray());
-                                rxBuffer.Clear();
-                            }
-                            else if (_msgHandlers[key].MsgLength == rxBuffer.Count)
-                            {
+                                if (_isVersionReceived || first == MSG_REPORT_VERSION)
+                                {
+                                    _isVersionReceived = true;
+                                    _msgHandlers[key].Handler.Invoke(rxBuffer.ToArray());
+                                }
                                 rxBuffer.Clear();
                             }
                         } // No handler, flush buffer
