@@ -128,14 +128,8 @@ namespace libicarws
         {
             CloseBoard();
             Dictionary<string, Board.ScanResult> res = await Board.Scan();
-            if (res.Count > 0)
-            {
-                reply(null, JToken.FromObject(res) as JObject);
-            }
-            else
-            {
-                reply(null, new JObject());
-            }
+            // No board found gives an empty object.
+            reply(null, JToken.FromObject(res) as JObject);
         }
 
         private void connect(object sender, JObject param, Action<JObject, JObject> reply)
